@@ -10,6 +10,8 @@
 using System.Drawing.Drawing2D;
 using System.Text.Json;
 using RemoteControl.Shared;
+using System.Drawing;
+using System.Windows.Forms;
 
 namespace RemoteControl.Agent;
 
