@@ -1,8 +1,52 @@
+using RemoteControl.Shared;
 using System.Text;
 using System.Threading.Channels;
 namespace RemoteControl.Agent;
 internal static class AgentConsole
 {
+	private const string Usage = "Использование: agent [register] --server https://сервер/ [--identity путь]";
+
+	public static Task<int> RunAsync(string[] args) => RunAsync(args, false, null);
+
+	/// <summary>
+	/// Enrolls when no identity exists yet (or "register" is given), then stays present until Ctrl+C;
+	/// "register" alone only enrolls.
+	/// </summary>
+	public static async Task<int> RunAsync(string[] args, bool machine, string? invitation,
+		Func<ConnectionOffer, CancellationToken, Task<bool>>? consent = null)
+	{
+		bool register = args is ["register", ..];
+		string? server = null;
+		string path = AgentIdentityStore.DefaultPath;
+		for (var i = register ? 1 : 0; i < args.Length; i++)
+		{
+			if (args[i] == "--server" && i + 1 < args.Length) server = args[++i];
+			else if (args[i] == "--identity" && i + 1 < args.Length) path = args[++i];
+			else { Console.Error.WriteLine(Usage); return 2; }
+		}
+		using var console = new AgentConsoleIo();
+		using var stop = new CancellationTokenSource();
+		Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
+		LocalAgentIdentity identity;
+		if (!register && File.Exists(path)) identity = AgentIdentityStore.Load(path);
+		else
+		{
+			Uri uri;
+			try { uri = ServerUri(server ?? throw new ArgumentException(Usage)); }
+			catch (Exception ex) when (ex is ArgumentException or UriFormatException) { Console.Error.WriteLine(ex.Message); return 2; }
+			if (invitation is null) Console.Write("Токен регистрации: ");
+			var token = invitation ?? ReadToken();
+			if (token.Length == 0) { Console.Error.WriteLine("Токен регистрации не введён."); return 2; }
+			var enrolled = await AgentPresenceClient.EnrollAsync(path, uri, token, machine, stop.Token);
+			if (enrolled is null) { Console.Error.WriteLine("Сервер не принял токен регистрации."); return 3; }
+			identity = enrolled;
+			Console.WriteLine($"Компьютер зарегистрирован: устройство {identity.DeviceId:D}.");
+			if (register) return 0;
+		}
+		using FileStream _ = AgentIdentityLock.Acquire(identity);
+		return await AgentPresenceClient.RunAsync(identity, stop.Token, console, null, new AgentUpdateGate(), consent, null, null);
+	}
+
 	private static Uri ServerUri(string value)
 	{
 		var uri = new Uri(value, UriKind.Absolute);
