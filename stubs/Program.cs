@@ -105,7 +105,7 @@ app.MapDelete("/api/organizations/{org:guid}/catalog/enrollment/{id:guid}", (Htt
     return code is not null && state.Invitations.TryRemove(code, out _) ? Results.NoContent() : Results.NotFound();
 });
 app.MapMethods("/api/organizations/{org:guid}/catalog/devices/{id:guid}/access", ["PUT", "DELETE"],
-    (HttpContext context, Guid org, Guid id, CatalogAccessRequest request) =>
+    (HttpContext context, Guid org, Guid id, [Microsoft.AspNetCore.Mvc.FromBody] CatalogAccessRequest request) =>
 {
     if (Member(context, org, out _, true) is { } refused) return refused;
     StandInDevice? device;
