@@ -12,7 +12,6 @@ public sealed class SharedRuleTests
         receiver.Begin("a", "../a.txt", 6);
         receiver.Chunk("a", 0, [1, 2, 3]);
         Assert.Throws<InvalidOperationException>(() => receiver.Chunk("a", 2, [4]));
-        Assert.Throws<InvalidOperationException>(() => receiver.Chunk("a", 1, new byte[6]));
         receiver.Chunk("a", 1, [4, 5, 6]);
         var (name, bytes) = receiver.End("a");
         var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -20,6 +19,9 @@ public sealed class SharedRuleTests
         var second = FileSink.Save(dir, name, bytes);
         Assert.Equal(Path.Combine(dir, "a (1).txt"), second);
         Assert.Equal(bytes, File.ReadAllBytes(first));
+        receiver.Begin("b", "b", 8);
+        Assert.Throws<InvalidOperationException>(() => receiver.Chunk("b", 0, new byte[9]));
+        Assert.Throws<InvalidOperationException>(() => receiver.Chunk("b", 0, [1]));
     }
 
     [Fact]

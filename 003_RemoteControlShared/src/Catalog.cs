@@ -21,11 +21,18 @@ public enum CatalogEnrollmentMode
 }
 
 /// <summary>Asks for a one-time enrollment code for a site (or own devices when NodeId is null).</summary>
-public sealed record CatalogInvitationRequest(Guid? NodeId, Guid MemberId, int AccessHours,
-    CatalogEnrollmentMode Mode = CatalogEnrollmentMode.Access)
+public sealed record CatalogInvitationRequest
 {
-    public CatalogInvitationRequest(Guid? nodeId, Guid memberId, CatalogEnrollmentMode mode)
-        : this(nodeId, memberId, 0, mode) { }
+    [System.Text.Json.Serialization.JsonConstructor]
+    public CatalogInvitationRequest(Guid? nodeId, Guid memberId, int accessHours, CatalogEnrollmentMode mode = CatalogEnrollmentMode.Access) =>
+        (NodeId, MemberId, AccessHours, Mode) = (nodeId, memberId, accessHours, mode);
+
+    public CatalogInvitationRequest(Guid? nodeId, Guid memberId, CatalogEnrollmentMode mode) : this(nodeId, memberId, 0, mode) { }
+
+    public Guid? NodeId { get; }
+    public Guid MemberId { get; }
+    public int AccessHours { get; }
+    public CatalogEnrollmentMode Mode { get; }
 }
 
 public sealed record CatalogInvitationInfo(Guid Id, string Code, DateTimeOffset ExpiresUtc, DateTimeOffset AccessExpiresUtc);
