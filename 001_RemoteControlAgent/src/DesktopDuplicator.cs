@@ -42,14 +42,13 @@ public sealed class DesktopDuplicator(int index) : IDisposable
         using IDXGIFactory1 factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
         for (uint a = 0; factory.EnumAdapters1(a, out IDXGIAdapter1? adapter).Success; a++)
         {
-            bool any = false;
+            // Each output gets its own reference to the adapter, so callers dispose both once.
             for (uint o = 0; adapter.EnumOutputs(o, out IDXGIOutput? output).Success; o++)
             {
-                if (!output.Description.AttachedToDesktop) { output.Dispose(); continue; }
-                any = true;
-                yield return (adapter, output);
+                if (output.Description.AttachedToDesktop) yield return (adapter.QueryInterface<IDXGIAdapter1>(), output);
+                else output.Dispose();
             }
-            if (!any) adapter.Dispose();
+            adapter.Dispose();
         }
     }
 
