@@ -92,9 +92,16 @@ public static class MachineServiceSecurity
     private const FileSystemRights Write = FileSystemRights.Write | FileSystemRights.Delete |
         FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
 
+    // The process account does not change, so its SID is read once and the token handle released.
+    private static readonly Lazy<SecurityIdentifier?> CurrentUser = new(() =>
+    {
+        using WindowsIdentity current = WindowsIdentity.GetCurrent();
+        return current.User;
+    });
+
     internal static bool Trusted(IdentityReference? sid) =>
         sid is SecurityIdentifier id && (id.IsWellKnown(WellKnownSidType.LocalSystemSid) ||
-            id.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid) || (WindowsIdentity.GetCurrent().User == id));
+            id.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid) || CurrentUser.Value == id);
 
     /// <summary>Only SYSTEM and administrators may own or change the file.</summary>
     public static void RequirePrivateFile(string path)
