@@ -43,6 +43,11 @@ public sealed class ServerJobTests(StandInServer server)
         Assert.False((await session.CatalogDevices(org, site.Id, false, false, 0, default)).Single().CanControl);
         await session.SetCatalogAccess(org, device.DeviceId, new(member.Id, 8), false, default);
         Assert.True((await session.CatalogDevices(org, site.Id, false, false, 0, default)).Single().CanControl);
+        Assert.Contains(await session.CatalogDevices(org, null, false, false, 0, default), d => d.DeviceId == device.DeviceId);
+
+        invitation = await session.CreateCatalogInvitation(org, new(null, member.Id, 2), default);
+        Assert.NotNull(await new SupportApiClient(server.Address.ToString()).EnrollAsync(invitation.Code, "pc-own"));
+        Assert.Contains(await session.CatalogDevices(org, null, true, false, 0, default), d => d.Hostname == "pc-own");
     }
 
     [Fact]

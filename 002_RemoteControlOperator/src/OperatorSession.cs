@@ -113,7 +113,7 @@ public sealed class OperatorSession : IOperatorSession, IDisposable
         Send<CatalogMemberInfo[]>(HttpMethod.Get, Catalog(organization) + "members", null, ct);
 
     public Task<CatalogDeviceInfo[]> CatalogDevices(Guid organization, Guid? node, bool own, bool recent, int offset, CancellationToken ct) =>
-        Send<CatalogDeviceInfo[]>(HttpMethod.Get, Catalog(organization) + $"devices?node={node:D}&own={own}&recent={recent}&offset={offset}", null, ct);
+        Send<CatalogDeviceInfo[]>(HttpMethod.Get, Catalog(organization) + $"devices?{(node is null ? "" : $"node={node:D}&")}own={own}&recent={recent}&offset={offset}", null, ct);
 
     public Task<CatalogNodeInfo> CreateCatalogNode(Guid organization, CatalogNodeRequest request, CancellationToken ct) =>
         Send<CatalogNodeInfo>(HttpMethod.Post, Catalog(organization) + "nodes", request, ct);
