@@ -1,6 +1,5 @@
-// Stand-in for the native Windows screen-media library (the service desktop, stop signal and
-// diagnostic log of RemoteControl.Media.Windows). It is compiled into the agent, not into the
-// stand-in server, and only does the plain work that lets the agent's machine mode run.
+// The agent's Windows screen-media helpers for the machine mode: the input desktop a session
+// was captured on, the supervisor's stop signal and the diagnostic log.
 using System.Runtime.InteropServices;
 
 namespace RemoteControl.Media.Windows;
