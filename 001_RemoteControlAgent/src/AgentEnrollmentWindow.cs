@@ -56,7 +56,9 @@ internal sealed class AgentEnrollmentWindow : Window
         panel.Children.Add(register);
         panel.Children.Add(status);
         signIn.Click += async (_, _) => await Run(SignIn);
-        organizations.SelectionChanged += async (_, _) => await Run(LoadNodes);
+        // SignIn selects the first organization itself and loads its nodes in the same action, so a
+        // selection change while busy starts no second, nested action.
+        organizations.SelectionChanged += async (_, _) => { if (!busy) await Run(LoadNodes); };
         groups.SelectionChanged += (_, _) => LoadSites();
         register.Click += async (_, _) => await Run(Enroll);
         Closed += (_, _) =>

@@ -339,7 +339,8 @@ public sealed class AgentForm : Form
 
     private void OnChatReceived(ChatMessage message)
     {
-        if (IsDisposed) return;
+        // Once closing has begun the chat window is disposed and must not be shown again.
+        if (IsDisposed || _closing) return;
         // Re-enters this method on the UI thread, so the rest of it always runs there.
         if (InvokeRequired) { BeginInvoke(() => OnChatReceived(message)); return; }
 

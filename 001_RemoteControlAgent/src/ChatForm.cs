@@ -72,6 +72,9 @@ internal sealed class ChatForm : Form
         _italic = new Font(Font, FontStyle.Italic);
 
         BuildLayout();
+        // The handle is created here on the UI thread, so InvokeRequired moves calls from the
+        // network thread onto it even before the window is first shown.
+        CreateHandle();
     }
 
     /// <summary>
