@@ -492,7 +492,7 @@ public sealed class AgentForm : Form
 
     /// <summary>Groups the ID digits: 48293715 -> 4829  3715.</summary>
     private static string FormatId(string id) =>
-        id.Length == 8 ? $"{id[..4]}  {id[4..]}" : id;
+        id.Length == Protocol.AgentIdLength ? $"{id[..4]}  {id[4..]}" : id;
 
     private static Panel RoundedPanel(Color color, int radius)
     {

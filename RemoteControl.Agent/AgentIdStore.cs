@@ -28,7 +28,7 @@ public static class AgentIdStore
             var id = Protocol.NormalizeId(File.ReadAllText(path));
             // An empty or malformed file fails this check and is overwritten with a newly
             // generated ID.
-            if (id.Length == 8) return id;
+            if (id.Length == Protocol.AgentIdLength) return id;
         }
         var generated = Generate();
         try
@@ -48,7 +48,7 @@ public static class AgentIdStore
     {
         // First digit 1-9 keeps a round trip through a spreadsheet from reading
         // the ID as a number with the leading zero dropped.
-        var digits = new char[8];
+        var digits = new char[Protocol.AgentIdLength];
         // GetInt32(9) returns 0 to 8, so the first character is '1' to '9'; the other seven are
         // '0' to '9', giving 90,000,000 possible IDs.
         digits[0] = (char)('1' + RandomNumberGenerator.GetInt32(9));

@@ -7,6 +7,7 @@
  */
 using System;
 using System.IO;
+using RemoteControl.Shared;
 
 namespace RemoteControl.Agent;
 
@@ -17,9 +18,9 @@ namespace RemoteControl.Agent;
 /// </summary>
 public sealed class AgentSettings
 {
-    public string ServerUrl { get; set; } = "https://remote.example";
-    public int TargetFps { get; set; } = 6;
-    public int JpegQuality { get; set; } = 70;
+    public string ServerUrl { get; set; } = AgentDefaults.ServerUrl;
+    public int TargetFps { get; set; } = AgentDefaults.TargetFps;
+    public int JpegQuality { get; set; } = AgentDefaults.JpegQuality;
     public int OutputIndex { get; set; }
     public bool AllowRemoteInput { get; set; }
     public string? AgentId { get; set; }
@@ -28,7 +29,7 @@ public sealed class AgentSettings
     /// Leerlauf-Zeitlimit in Minuten – 0 schaltet es ab; gesetzte Werte werden
     /// auf 1 bis 120 Minuten geklemmt.
     /// </summary>
-    public int IdleTimeoutMinutes { get; set; } = 3;
+    public int IdleTimeoutMinutes { get; set; } = AgentDefaults.IdleTimeoutMinutes;
 
     /// <summary>Woher die zuletzt übernommenen Werte stammen – fürs Startprotokoll.</summary>
     public string Source { get; private set; } = "einkompilierte Vorgaben";
@@ -37,10 +38,10 @@ public sealed class AgentSettings
     /// Trailing slashes are trimmed first, so a server URL ending in "/" still yields a single
     /// slash before "hub".
     /// </summary>
-    public string HubUrl => ServerUrl.TrimEnd('/') + "/hub";
+    public string HubUrl => ServerUrl.TrimEnd('/') + Protocol.HubPath;
 
     public static string SettingsFilePath =>
-        Path.Combine(AppContext.BaseDirectory, "agent.settings.json");
+        Path.Combine(AppContext.BaseDirectory, AgentDefaults.SettingsFileName);
 
     /// <summary>
     /// Settings ermitteln: zuerst die Datei, dann die Kommandozeilenschalter.
@@ -130,7 +131,7 @@ public sealed class AgentSettings
         // range. "--fps 60" gives 30, a quality of 5 gives 10, and an idle timeout of 500 gives
         // 120 while -4 gives 0.
         if (string.IsNullOrWhiteSpace(s.ServerUrl))
-            s.ServerUrl = "https://remote.example";
+            s.ServerUrl = AgentDefaults.ServerUrl;
         s.TargetFps = Math.Clamp(s.TargetFps, 1, 30);
         s.JpegQuality = Math.Clamp(s.JpegQuality, 10, 100);
         s.OutputIndex = Math.Max(0, s.OutputIndex);

@@ -135,7 +135,7 @@ internal sealed class ChatForm : Form
         // ── Eingabe unten ──
         _input.Dock = DockStyle.Fill;
         _input.Font = _regular;
-        _input.MaxLength = 2000;
+        _input.MaxLength = ChatLimits.MaximumTextLength;
         _input.KeyDown += OnInputKeyDown;
 
         _sendButton.Text = "Senden";
