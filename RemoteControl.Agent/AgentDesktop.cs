@@ -10,10 +10,10 @@ namespace RemoteControl.Agent;
 /// </summary>
 internal static class AgentDesktop
 {
-    public static int Run(string descriptor, bool registered)
+    public static int Run(string server, bool register)
     {
-        var settings = AgentSettings.Load(["--server", descriptor]);
-        if (!registered)
+        var settings = AgentSettings.Load(["--server", server]);
+        if (!register)
         {
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.Run(new AgentForm(settings, settings.AgentId ?? AgentIdStore.LoadOrCreate()));

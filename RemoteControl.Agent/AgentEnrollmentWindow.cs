@@ -128,8 +128,7 @@ internal sealed class AgentEnrollmentWindow : Window
         finally { CryptographicOperations.ZeroMemory(bytes); }
         using var me = await client.GetAsync("api/auth/me", stop.Token);
         me.EnsureSuccessStatusCode();
-        var bytes2 = await me.Content.ReadAsByteArrayAsync(stop.Token);
-        using var json = JsonDocument.Parse(bytes2);
+        using var json = JsonDocument.Parse(await me.Content.ReadAsByteArrayAsync(stop.Token));
         var values = JsonSerializer.Deserialize<Organization[]>(json.RootElement.GetProperty("organizations"),
                 new JsonSerializerOptions(JsonSerializerDefaults.Web))!
             .Where(x => x.Role == 1).Append(new(Guid.Empty, "Личный компьютер — разовая помощь", 0)).ToArray();

@@ -9,14 +9,14 @@ internal static class Program
         {
             // Each mode must have exactly one argument after its switch; anything else falls
             // through to console mode.
-            if (args is ["--machine-register", var machineOffer])
-                return MachineAgent.RegisterAsync(machineOffer).GetAwaiter().GetResult();
-            if (args is ["--machine-agent", var machineDescriptor])
-                return MachineAgent.RunAsync(machineDescriptor).GetAwaiter().GetResult();
-            if (args is ["--desktop", var descriptor])
-                return AgentDesktop.Run(descriptor, registered: false);
-            if (args is ["--register-desktop", var registration])
-                return AgentDesktop.Run(registration, registered: true);
+            if (args is ["--machine-register", var registerRoot])
+                return MachineAgent.RegisterAsync(registerRoot).GetAwaiter().GetResult();
+            if (args is ["--machine-agent", var agentRoot])
+                return MachineAgent.RunAsync(agentRoot).GetAwaiter().GetResult();
+            if (args is ["--desktop", var server])
+                return AgentDesktop.Run(server, register: false);
+            if (args is ["--register-desktop", var registerServer])
+                return AgentDesktop.Run(registerServer, register: true);
             return AgentConsole.RunAsync(args).GetAwaiter().GetResult();
         }
         catch (AgentAlreadyRunningException)
